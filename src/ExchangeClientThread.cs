@@ -409,7 +409,7 @@ namespace nsEWS2File
             TryToGetNames(emailMessage, ref sSenderAddress, ref sSenderName, ref sReceiverAddress, ref sReceiverName);
 
 
-            string sFullPath = PrivateProfile.DataPath() + @"\" + sMailbox + @"\" + string.Format("{0:yyyyMMdd_HHmmss_fff}", DateTime.Now);
+            string sFullPath = System.IO.Path.Combine(PrivateProfile.DataPath(), sMailbox, string.Format("{0:yyyyMMdd_HHmmss_fff}", DateTime.Now));
 
             try
             {
