@@ -1,18 +1,24 @@
 #!/usr/bin/env python3
-"""Stand-in for the Exchange server that EWS2File reads: not a real Exchange, only for tries and tests.
+"""Stand-in for the Exchange server that EWS2File reads, and for the Azure AD sign-in that MSAL asks:
+neither is the real thing, only for tries and tests.
 
-python3 stubs/exchange_standin.py --port P --mailbox DIR --user U --password PW
+python3 stubs/exchange_standin.py --port P --mailbox DIR --user U --password PW [--windows]
 serves DIR over HTTPS on localhost: one sub-folder per mail folder, named as the WellKnownFolderName
 (Inbox, DeletedItems, ...), one .eml file a mail. It answers the JSON calls of
 stubs/Microsoft.Exchange.WebServices, the replacement of the EWS Managed API, at any path.
-Its self-signed certificate for CN=localhost is made once, beside this file.
+It takes Basic credentials, a Bearer token that its sign-in issued (user realm and token calls of MSAL's
+username/password flow, with the authority https://localhost:P/TENANT), or with --windows, standing in
+for integrated Windows sign-in, a call that carries no credentials.
+Its self-signed certificate for CN=localhost is made once, beside this file, and put into Mono's store.
 """
 import argparse, base64, email, email.policy, json, os, shutil, ssl, subprocess, time, uuid
+from urllib.parse import parse_qsl, unquote
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 CERT, KEY = os.path.join(HERE, 'standin.pem'), os.path.join(HERE, 'standin.key')
 subscriptions = {}  # id -> {folder: names of the mails already there or reported}
+tokens = set()
 
 
 def folder(name):
@@ -79,7 +85,24 @@ OPS = {
 
 
 def authorized(header):
-    return header == 'Basic ' + base64.b64encode(f'{a.user}:{a.password}'.encode()).decode()
+    if header is None:
+        return a.windows
+    return header == 'Basic ' + base64.b64encode(f'{a.user}:{a.password}'.encode()).decode() or header.startswith('Bearer ') and header[7:] in tokens
+
+
+def b64(data):
+    return base64.urlsafe_b64encode(json.dumps(data).encode()).decode().rstrip('=')
+
+
+def token(tenant, form):
+    if form.get('username') != a.user or form.get('password') != a.password:
+        return 400, {'error': 'invalid_grant', 'error_description': 'Error validating credentials: invalid username or password.'}
+    uid, access_token = str(uuid.uuid4()), uuid.uuid4().hex
+    tokens.add(access_token)
+    claims = {'aud': form['client_id'], 'iss': f'https://localhost:{a.port}/{tenant}/v2.0', 'tid': tenant, 'oid': uid,
+              'preferred_username': a.user, 'sub': uid}
+    return 200, {'token_type': 'Bearer', 'access_token': access_token, 'expires_in': 3600, 'scope': form['scope'],
+                 'id_token': b64({'alg': 'none', 'typ': 'JWT'}) + '.' + b64(claims) + '.', 'client_info': b64({'uid': uid, 'utid': tenant})}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -91,8 +114,16 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def do_GET(self):  # the user realm: /common/userrealm/<user>
+        user = unquote(self.path.split('?')[0].split('/')[-1])
+        self.answer(200, {'ver': '1.0', 'account_type': 'Managed', 'domain_name': user.split('@')[-1],
+                          'cloud_instance_name': 'localhost', 'cloud_audience_urn': 'urn:federation:MicrosoftOnline'})
+
     def do_POST(self):
-        r = json.loads(self.rfile.read(int(self.headers['Content-Length'])))
+        data = self.rfile.read(int(self.headers['Content-Length']))
+        if self.path.endswith('/oauth2/v2.0/token'):
+            return self.answer(*token(self.path.split('/')[1], dict(parse_qsl(data.decode()))))
+        r = json.loads(data)
         if not authorized(self.headers.get('Authorization')):
             return self.answer(401, {'Error': 'Unauthorized'})
         try:
@@ -104,10 +135,12 @@ class Handler(BaseHTTPRequestHandler):
 p = argparse.ArgumentParser()
 for name in ('--port', '--mailbox', '--user', '--password'):
     p.add_argument(name, required=True, type=int if name == '--port' else str)
+p.add_argument('--windows', action='store_true')
 a = p.parse_args()
 if not os.path.exists(CERT):
-    subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', '/CN=localhost',
+    subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', f'/CN=localhost/O=Exchange stand-in {uuid.uuid4().hex}',
                     '-addext', 'subjectAltName=DNS:localhost', '-keyout', KEY, '-out', CERT], check=True, capture_output=True)
+    subprocess.run(['cert-sync', '--user', CERT], check=True, capture_output=True)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(CERT, KEY)
 server = ThreadingHTTPServer(('localhost', a.port), Handler)

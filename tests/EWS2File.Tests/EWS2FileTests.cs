@@ -37,7 +37,17 @@ namespace nsEWS2File.Tests
         }
 
         static string LogFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EWS2File.log");
-        static string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
+        // Read as the program writes it, with the file shared
+        static string Log
+        {
+            get
+            {
+                if (!File.Exists(LogFile))
+                    return "";
+                using (var reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd();
+            }
+        }
         string[] MailFiles => Directory.Exists(Path.Combine(sRoot, "Data", "Test")) ? Directory.GetFiles(Path.Combine(sRoot, "Data", "Test"), "*.mail") : new string[0];
 
         void StartStandIn(string sFlags = "")
@@ -165,6 +175,31 @@ namespace nsEWS2File.Tests
                 Stop();
                 Assert.Empty(MailFiles);
             }
+        }
+
+        [Fact]
+        public void OAuthSignsInThroughMsalAndAWrongPasswordIsLogged()
+        {
+            StartStandIn();
+            PutMail("1", "a@example.com");
+            string sOAuth = $"AuthenticationMethod=2\nAzureCloudInstance=https://localhost:{iPort}\nTenantId=tenant\nClientId=client\nScopes=https://localhost/EWS.AccessAsUser.All|https://localhost/Mail.Read";
+
+            Start("", sOAuth + "\nPassword=wrong");
+            Assert.True(WaitFor(() => Log.Contains("invalid username or password")), Log);
+            Stop();
+            Assert.Empty(MailFiles);
+
+            Start("", sOAuth);
+            Assert.True(WaitFor(() => MailFiles.Length == 1), Log);
+        }
+
+        [Fact]
+        public void WindowsLoginReadsTheMailboxWithoutCredentials()
+        {
+            StartStandIn("--windows");
+            PutMail("1", "a@example.com");
+            Start("", "AuthenticationMethod=1\nPassword=wrong");
+            Assert.True(WaitFor(() => MailFiles.Length == 1), Log);
         }
 
         [Fact]
