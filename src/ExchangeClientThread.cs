@@ -30,6 +30,8 @@ namespace nsEWS2File
         bool bIgnoreServerCertificate;
         int iAuthenticationRetryInterval;
         DateTime dtLastAuthenticationAttempt;
+        DateTime dtLastReceived;
+        static System.Collections.Concurrent.ConcurrentDictionary<string, bool> URIsIgnoringServerCertificate = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
 
         Microsoft.Exchange.WebServices.Data.ExchangeService exchangeService = null;
         Microsoft.Exchange.WebServices.Data.StreamingSubscription streamingSubscription = null;
@@ -42,6 +44,7 @@ namespace nsEWS2File
             ThreadShouldRun = true;
             dtLastPoll = DateTime.MinValue.ToUniversalTime();
             dtLastAuthenticationAttempt = DateTime.MinValue.ToUniversalTime();
+            dtLastReceived = DateTime.MinValue.ToUniversalTime();
 
             sMailbox = sSection;
             iRetrieveMethod = PrivateProfile.GetIniFileInt(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "RetrieveMethod", 0);
@@ -68,9 +71,11 @@ namespace nsEWS2File
         {
             if (bIgnoreServerCertificate)
             {
+                URIsIgnoringServerCertificate[sURI] = true;
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
-                    return true; // **** Always accept
+                    // **** Accept any certificate of the URI of a mailbox that ignores it, check all others
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None || (sender is System.Net.WebRequest && URIsIgnoringServerCertificate.ContainsKey(((System.Net.WebRequest)sender).RequestUri.OriginalString));
                 };
             }
             else
@@ -283,10 +288,12 @@ namespace nsEWS2File
                 pset.RequestedBodyType = Microsoft.Exchange.WebServices.Data.BodyType.Text;
 
                 var oView = new Microsoft.Exchange.WebServices.Data.ItemView(50) { PropertySet = pset };
+                oView.OrderBy.Add(Microsoft.Exchange.WebServices.Data.ItemSchema.DateTimeReceived, Microsoft.Exchange.WebServices.Data.SortDirection.Ascending);
 
                 // Hämta listan med maila i vald mailfolder
+                // The oldest first, after the last one that was left in it (DeleteMethod 0)
                 //
-                var emails = exchangeService.FindItems((Microsoft.Exchange.WebServices.Data.WellKnownFolderName)iFolderId, oView);
+                var emails = exchangeService.FindItems((Microsoft.Exchange.WebServices.Data.WellKnownFolderName)iFolderId, new Microsoft.Exchange.WebServices.Data.SearchFilter.IsGreaterThan(Microsoft.Exchange.WebServices.Data.ItemSchema.DateTimeReceived, dtLastReceived), oView);
 
                 foreach (Microsoft.Exchange.WebServices.Data.EmailMessage email in emails)
                 {
@@ -296,21 +303,24 @@ namespace nsEWS2File
 
                     string sAllowedSendersOrDomains = PrivateProfile.GetIniFileString(PrivateProfile.IniFileFullname(), "General", "AllowedSendersOrDomains", "");
 
-                    if (FixupAndCheckIfDomainIsAllowed(email.Sender.Address, sAllowedSendersOrDomains))
+                    if (FixupAndCheckIfDomainIsAllowed(email.Sender?.Address, sAllowedSendersOrDomains))
                     {
                         // Spara ned mailet i mailkatalogen
                         WriteFileToMailDirectory(email);
-                        EWS2File.SysLog.SysLog("Accepted e-mail from '{0}', Subject: {1}", email.Sender.Address, email.Subject);
+                        EWS2File.SysLog.SysLog("Accepted e-mail from '{0}', Subject: {1}", email.Sender?.Address, email.Subject);
                     }
                     else
-                        EWS2File.SysLog.SysLog("Threw e-mail from '{0}', Subject: {1} (invalid domain or sender)", email.Sender.Address, email.Subject);
+                        EWS2File.SysLog.SysLog("Threw e-mail from '{0}', Subject: {1} (invalid domain or sender)", email.Sender?.Address, email.Subject);
 
                     
                     // Om mailet ska deletas i Email-Inbox
 
                     switch (iDeleteMethod)
                     {
-                        // 0 - Leave in mailbox
+                        // 0 - Leave in mailbox, the next poll goes on after it
+                        case 0:
+                            dtLastReceived = email.DateTimeReceived;
+                            break;
                         // 1 - Remove completely - no way back!
                         case 1:
                             email.Delete(Microsoft.Exchange.WebServices.Data.DeleteMode.HardDelete);
@@ -413,22 +423,25 @@ namespace nsEWS2File
 
             try
             {
-                System.IO.StreamWriter file = System.IO.File.CreateText(sFullPath + ".temp");
-                file.WriteLine(sSenderAddress);
-                file.WriteLine(sSenderName);
-                file.WriteLine(sReceiverAddress);
-                file.WriteLine(sReceiverName);
-                file.WriteLine(emailMessage.Subject);
-                try {
-                    file.WriteLine(emailMessage.Body.Text);
-                } catch { file.WriteLine(""); }
-                file.Close();
+                using (System.IO.StreamWriter file = System.IO.File.CreateText(sFullPath + ".temp"))
+                {
+                    file.WriteLine(sSenderAddress);
+                    file.WriteLine(sSenderName);
+                    file.WriteLine(sReceiverAddress);
+                    file.WriteLine(sReceiverName);
+                    file.WriteLine(emailMessage.Subject);
+                    try {
+                        file.WriteLine(emailMessage.Body.Text);
+                    } catch { file.WriteLine(""); }
+                    file.Close();
+                }
 
                 System.IO.File.Move(sFullPath + ".temp", sFullPath + ".mail");
             }
             catch (Exception ex)
             {
                 EWS2File.SysLog.SysLog("Kunde inte spara mail till '" + sFullPath + "' (" + ex.Message + ")");
+                throw; // Not saved: stop before the mail is deleted
             }
         }
 

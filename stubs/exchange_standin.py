@@ -30,9 +30,15 @@ def mails(name):
     return sorted(f for f in os.listdir(d) if f.endswith('.eml')) if os.path.isdir(d) else []
 
 
-def address(header):
+def address(header):  # None for a mail that has no such header
     found = header.addresses[0] if header and header.addresses else None
-    return {'Name': found.display_name if found else '', 'Address': found.addr_spec if found else ''}
+    return {'Name': found.display_name, 'Address': found.addr_spec} if found else None
+
+
+def find_items(r):  # r['After'] as EWS dates travel in the JSON, /Date(ms)/; a mail's received time is its file's
+    found = sorted((os.stat(os.path.join(folder(r['Folder']), f)).st_mtime_ns // 1000000, f) for f in mails(r['Folder']))
+    found = [(t, f) for t, f in (found if r['Ascending'] else found[::-1]) if t > int(r['After'][6:-2])]
+    return [{'Id': r['Folder'] + '/' + f, 'DateTimeReceived': f'/Date({t})/'} for t, f in found][:r['Max']]
 
 
 def item(r):
@@ -75,7 +81,7 @@ def events(r):  # waits up to 20 s for new mail
 OPS = {
     'FindFolders': lambda r: [{'DisplayName': d} for d in sorted(os.listdir(folder(r['Folder'])))
                               if os.path.isdir(os.path.join(folder(r['Folder']), d))][:r['Max']],
-    'FindItems': lambda r: [{'Id': r['Folder'] + '/' + f} for f in mails(r['Folder'])][:r['Max']],
+    'FindItems': find_items,
     'GetItem': item,
     'Delete': delete,
     'Subscribe': subscribe,

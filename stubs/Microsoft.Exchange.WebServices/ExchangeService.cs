@@ -27,6 +27,33 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public enum BasePropertySet { IdOnly, FirstClassProperties }
 
+    public enum SortDirection { Ascending, Descending }
+
+    // Only DateTimeReceived is known: the time a mail came into its folder
+    public class PropertyDefinition { }
+
+    public static class ItemSchema
+    {
+        public static readonly PropertyDefinition DateTimeReceived = new PropertyDefinition();
+    }
+
+    public abstract class SearchFilter
+    {
+        public class IsGreaterThan : SearchFilter
+        {
+            internal object Value;
+
+            public IsGreaterThan(PropertyDefinition propertyDefinition, object value) { Value = value; }
+        }
+    }
+
+    public class OrderByCollection
+    {
+        internal bool Ascending;
+
+        public void Add(PropertyDefinition propertyDefinition, SortDirection sortDirection) { Ascending = sortDirection == SortDirection.Ascending; }
+    }
+
     public abstract class ExchangeCredentials
     {
         internal abstract string Authorization { get; }
@@ -84,9 +111,10 @@ namespace Microsoft.Exchange.WebServices.Data
             return new FindFoldersResults { Folders = Call<List<Folder>>(new { Op = "FindFolders", Folder = parentFolderName.ToString(), Max = view.PageSize }) };
         }
 
-        public List<EmailMessage> FindItems(WellKnownFolderName parentFolderName, ItemView view)
+        public List<EmailMessage> FindItems(WellKnownFolderName parentFolderName, SearchFilter searchFilter, ItemView view)
         {
-            var items = Call<List<EmailMessage>>(new { Op = "FindItems", Folder = parentFolderName.ToString(), Max = view.PageSize });
+            var after = ((SearchFilter.IsGreaterThan)searchFilter).Value;
+            var items = Call<List<EmailMessage>>(new { Op = "FindItems", Folder = parentFolderName.ToString(), Max = view.PageSize, After = after, view.OrderBy.Ascending });
             items.ForEach(item => item.Service = this);
             return items;
         }
@@ -121,6 +149,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public ItemView(int pageSize) { PageSize = pageSize; }
 
         public PropertySet PropertySet { get; set; }
+        public OrderByCollection OrderBy { get; } = new OrderByCollection();
     }
 
     public class PropertySet
@@ -165,6 +194,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public EmailAddress Sender { get; set; }
         public EmailAddress ReceivedBy { get; set; }
         public string Subject { get; set; }
+        public DateTime DateTimeReceived { get; set; }
         public MessageBody Body { get; set; }
         public List<InternetMessageHeader> InternetMessageHeaders { get; set; }
 

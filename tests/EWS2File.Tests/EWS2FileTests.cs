@@ -77,7 +77,7 @@ namespace nsEWS2File.Tests
         void PutMail(string sName, string sFrom, string sSubject = "Hello")
         {
             string sFile = Path.Combine(sRoot, "mbx", "Inbox", sName);
-            File.WriteAllText(sFile, $"From: Sender Name <{sFrom}>\nTo: Receiver Name <receiver@example.org>\nSubject: {sSubject}\n\nBody of {sName}\n");
+            File.WriteAllText(sFile, (sFrom == null ? "" : $"From: Sender Name <{sFrom}>\n") + $"To: Receiver Name <receiver@example.org>\nSubject: {sSubject}\n\nBody of {sName}\n");
             File.Move(sFile, sFile + ".eml");
         }
 
@@ -114,6 +114,7 @@ namespace nsEWS2File.Tests
         public void WritesOnlyMailFromAllowedSendersOrDomains()
         {
             StartStandIn();
+            PutMail("0", null);
             PutMail("1", "boss@a.com");
             PutMail("2", "anyone@B.org");
             PutMail("3", "boss@c.net");
@@ -122,6 +123,7 @@ namespace nsEWS2File.Tests
 
             Assert.True(WaitFor(() => Log.Contains("Test: Polling mail finished")), Log);
             Assert.Contains("Threw e-mail from 'boss@c.net'", Log);
+            Assert.Contains("Threw e-mail from ''", Log);
             Assert.Equal(2, MailFiles.Length);
             Assert.Empty(Directory.GetFiles(Path.Combine(sRoot, "Raw")));
         }
@@ -134,13 +136,22 @@ namespace nsEWS2File.Tests
             {
                 File.Delete(LogFile);
                 PutMail("m" + iDeleteMethod, "a@example.com");
-                Start("", "DeleteMethod=" + iDeleteMethod);
-                Assert.True(WaitFor(() => Log.Contains("Test: Polling mail finished")), Log);
+                Start("", "DeleteMethod=" + iDeleteMethod + "\nPollInterval=1");
+                Assert.True(WaitFor(() => Regex.Matches(Log, "Test: Polling mail finished").Count == 2), Log);
                 Stop();
 
                 var found = new[] { "Inbox", "DeletedItems", "RecoverableItemsDeletions" }.Select(sFolder => File.Exists(Path.Combine(sRoot, "mbx", sFolder, "m" + iDeleteMethod + ".eml")));
                 Assert.Equal(new[] { iDeleteMethod == 0, iDeleteMethod == 2, iDeleteMethod == 3 }, found);
             }
+            Assert.Equal(4, MailFiles.Length); // Once each, the mail left in the mailbox too
+
+            // A mail that could not be written stays in the mailbox
+            PutMail("x", "a@example.com");
+            Start("", "DeleteMethod=1");
+            Directory.Delete(Path.Combine(sRoot, "Data", "Test"), true);
+            Assert.True(WaitFor(() => Log.Contains("Kunde inte spara")), Log);
+            Stop();
+            Assert.True(File.Exists(Path.Combine(sRoot, "mbx", "Inbox", "x.eml")));
         }
 
         [Fact]
@@ -175,6 +186,11 @@ namespace nsEWS2File.Tests
                 Stop();
                 Assert.Empty(MailFiles);
             }
+
+            // Another server's certificate is checked
+            Start("", $"URI=https://localhost:{iPort}/EWS/Exchange.asmx");
+            Assert.True(WaitFor(() => Log.Contains("we found some folders")), Log);
+            Assert.Throws<WebException>(() => WebRequest.Create($"https://127.0.0.1:{iPort}/").GetResponse());
         }
 
         [Fact]
