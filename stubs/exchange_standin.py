@@ -36,8 +36,9 @@ def address(header):  # None for a mail that has no such header
 
 
 def find_items(r):  # r['After'] as EWS dates travel in the JSON, /Date(ms)/; a mail's received time is its file's
-    found = sorted((os.stat(os.path.join(folder(r['Folder']), f)).st_mtime_ns // 1000000, f) for f in mails(r['Folder']))
-    found = [(t, f) for t, f in (found if r['Ascending'] else found[::-1]) if t > int(r['After'][6:-2])]
+    d, after = folder(r['Folder']), int(r['After'][6:-2])
+    found = sorted((os.stat(os.path.join(d, f)).st_mtime_ns // 1000000, f) for f in mails(r['Folder']))
+    found = [(t, f) for t, f in (found if r['Ascending'] else found[::-1]) if t > after]
     return [{'Id': r['Folder'] + '/' + f, 'DateTimeReceived': f'/Date({t})/'} for t, f in found][:r['Max']]
 
 
