@@ -58,7 +58,7 @@ namespace nsEWS2File
             sUserName = PrivateProfile.GetIniFileString(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "UserName", "");
             sPassword = PrivateProfile.GetIniFileString(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "Password", "");
             sDomain = PrivateProfile.GetIniFileString(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "Domain", "");
-            bIgnoreServerCertificate = PrivateProfile.GetIniFileInt(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "IgnoreServerCertificate", 0) == 0 ? false : true;
+            bIgnoreServerCertificate = PrivateProfile.GetIniFileInt(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "IgnoreServerCertificate", 0) != 0;
 
             sAzureCloudInstance = PrivateProfile.GetIniFileString(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "AzureCloudInstance", "");
             sClientId = PrivateProfile.GetIniFileString(PrivateProfile.IniFileFullname(), "ExchangeMailbox_" + sMailbox, "ClientId", "");
@@ -72,10 +72,10 @@ namespace nsEWS2File
             if (bIgnoreServerCertificate)
             {
                 URIsIgnoringServerCertificate[sURI] = true;
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
                     // **** Accept any certificate of the URI of a mailbox that ignores it, check all others
-                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None || (sender is System.Net.WebRequest && URIsIgnoringServerCertificate.ContainsKey(((System.Net.WebRequest)sender).RequestUri.OriginalString));
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None || (sender is System.Net.WebRequest request && URIsIgnoringServerCertificate.ContainsKey(request.RequestUri.OriginalString));
                 };
             }
             else
